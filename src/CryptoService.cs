@@ -125,7 +125,8 @@ namespace Allabex.RemoteMessaging.Tools.Crypto
         /// </summary>
         /// <param name="text"></param>
         private void Log(string text)
-        {         
+        {
+            EventLog.WriteEntry(text);
         }
 
         /// <summary>
@@ -133,7 +134,8 @@ namespace Allabex.RemoteMessaging.Tools.Crypto
         /// </summary>
         /// <param name="ex"></param>
         private void LogError(Exception ex)
-        {             
+        {
+            EventLog.WriteEntry(ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
         }
 
         /// <summary>
