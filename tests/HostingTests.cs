@@ -45,7 +45,6 @@ namespace Allabex.RemoteMessaging.Tools.Crypto.Tests
             var pid = File.ReadAllText(eventLog + ".lock").Trim();
             Start("kill", "-TERM " + pid).WaitForExit();
             Assert.Contains("Service stoped.", WaitForEntry(eventLog, "Service stoped."));
-            System.Diagnostics.Process.GetProcessById(int.Parse(pid)).WaitForExit();
         }
 
         [Fact]
