@@ -25,7 +25,7 @@ namespace Allabex.RemoteMessaging.Tools.Crypto
                         {
                             // запускаем консоль для установки WCF-сервиса CryptoService
                             Console.WriteLine(string.Format("Installing \"{0}\"...", CryptoService.SERVICE_NAME));
-                            ManagedInstallerClass.InstallHelper(new[] { executablePath });
+                            ManagedInstallerClass.InstallHelper(new[] { Path.Combine(AppDomain.CurrentDomain.BaseDirectory, executablePath) });
                             Console.WriteLine("Install completed.");
                         }
                         catch (Exception e)
@@ -47,7 +47,7 @@ namespace Allabex.RemoteMessaging.Tools.Crypto
                         {
                             // запускаем консоль для удаления WCF-сервиса CryptoService
                             Console.WriteLine(string.Format("Uninstalling \"{0}\"...", CryptoService.SERVICE_NAME));
-                            ManagedInstallerClass.InstallHelper(new[] { "/u", executablePath });
+                            ManagedInstallerClass.InstallHelper(new[] { "/u", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, executablePath) });
                             Console.WriteLine("Uninstall completed.");
                         }
                         catch (Exception e)

@@ -45,10 +45,12 @@ namespace Allabex.RemoteMessaging.Tools.Crypto
             document.LoadXml(requestParams.SmevMessage);
 
             // проставляем подпись
-            if (requestParams.SmevVersion.Equals("СМЭВ2"))
+            if ("СМЭВ2".Equals(requestParams.SmevVersion))
                 Allabex.Core.Smev.Utils.SoapHeaderUtils.SignXmlSoapHeader(document, certificate, !requestParams.IsCurrentUser);
-            else if (requestParams.SmevVersion.Equals("СМЭВ3"))
+            else if ("СМЭВ3".Equals(requestParams.SmevVersion))
                 Allabex.Core.Smev.Utils.SoapHeaderUtils.SignXmlSoapSmev3(document, certificate, !requestParams.IsCurrentUser, "");
+            else
+                throw new ArgumentException(string.Format("Неподдерживаемая версия СМЭВ [{0}].", requestParams.SmevVersion));
 
             var smevMessage = new SignSmevMessageResponse { SmevMessage = document.InnerXml };
             return smevMessage; 

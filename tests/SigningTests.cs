@@ -40,6 +40,7 @@ namespace Allabex.RemoteMessaging.Tools.Crypto.Tests
             Assert.Equal("Не передан номер сертификата ЭЦП.", Assert.Throws<ArgumentException>(() => CryptoService.SignSmevMessage("", Smev2Message)).Message);
             Assert.Equal("Не передан текст сообщения.", Assert.Throws<ArgumentException>(() => CryptoService.SignSmevMessage(Machine.SerialNumber, "")).Message);
             Assert.Contains("[0102]", Assert.Throws<InvalidOperationException>(() => CryptoService.SignSmevMessage("0102", Smev2Message)).Message);
+            Assert.Contains("[СМЭВ4]", Assert.Throws<ArgumentException>(() => CryptoService.SignSmevMessage(Machine.SerialNumber, Smev2Message, false, "WINCRYPTO", "СМЭВ4")).Message);
             Assert.Contains("Недостаточно параметров.", Run("/s " + Machine.SerialNumber));
         }
     }

@@ -34,19 +34,19 @@ namespace Allabex.RemoteMessaging.Tools.Crypto.Tests
             return new X509Certificate2(path, "test");
         }
 
-        public static Process Start(string fileName, string arguments, string eventLog = null)
+        public static Process Start(string fileName, string arguments, string eventLog = null, string workingDirectory = null)
         {
-            var info = new ProcessStartInfo(fileName, arguments) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = Folder };
+            var info = new ProcessStartInfo(fileName, arguments) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = workingDirectory ?? Folder };
             if (eventLog != null) info.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + eventLog;
             return Process.Start(info);
         }
 
         /// <summary>
-        /// Runs Security.exe with its input closed and returns what it printed
+        /// Runs Security.exe from another folder with its input closed and returns what it printed
         /// </summary>
         public static string Run(string arguments)
         {
-            var process = Start("mono", "Security.exe " + arguments);
+            var process = Start("mono", Path.Combine(Folder, "Security.exe") + " " + arguments, workingDirectory: Path.GetTempPath());
             process.StandardInput.Close();
             var output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
