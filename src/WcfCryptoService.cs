@@ -55,8 +55,7 @@ namespace Allabex.RemoteMessaging.Tools.Crypto
             else
                 throw new ArgumentException(string.Format("Неподдерживаемая версия СМЭВ [{0}].", requestParams.SmevVersion));
 
-            var smevMessage = new SignSmevMessageResponse { SmevMessage = document.InnerXml };
-            return smevMessage; 
+            return new SignSmevMessageResponse { SmevMessage = document.InnerXml };
         }
     }
 }
