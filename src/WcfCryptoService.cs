@@ -41,7 +41,7 @@ namespace Allabex.RemoteMessaging.Tools.Crypto
                 throw new InvalidOperationException(string.Format("Сертификат цифровой подписи СМЭВ [{0}] в хранилище {1}/{2} не найден.", requestParams.CertNumber, StoreName.My, storeLocation));
             }
             // создаем экземпляр сертификата СМЭВ
-            var certificate = new SmevCertificate { Autor = "http://smev.gosuslugi.ru/actors/smev", Certificate = certs[0] };
+            var certificate = new SmevCertificate { Actor = "http://smev.gosuslugi.ru/actors/smev", Certificate = certs[0] };
 
             // получаем SOAP-сообщение
             var document = new XmlDocument();

@@ -10,7 +10,7 @@ namespace Allabex.Core.Smev
         /// <summary>
         /// Актор WS-Security (soap:actor)
         /// </summary>
-        public string Autor { get; set; }
+        public string Actor { get; set; }
 
         /// <summary>
         /// Сертификат из хранилища

@@ -35,7 +35,7 @@ namespace Allabex.Core.Smev.Utils
                 body.SetAttributeNode(document.CreateAttribute("wsu", "Id", WsuNs)).Value = "body";
 
             var security = document.CreateElement("wsse", "Security", WsseNs);
-            security.SetAttributeNode(document.CreateAttribute(envelope.Prefix, "actor", SoapNs)).Value = certificate.Autor;
+            security.SetAttributeNode(document.CreateAttribute(envelope.Prefix, "actor", SoapNs)).Value = certificate.Actor;
             var token = (XmlElement)security.AppendChild(document.CreateElement("wsse", "BinarySecurityToken", WsseNs));
             token.SetAttribute("EncodingType", Base64Binary);
             token.SetAttribute("ValueType", X509v3);
