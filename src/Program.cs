@@ -16,7 +16,7 @@ namespace Allabex.RemoteMessaging.Tools.Crypto
         {
             if (args.Length > 0)
             {
-                var executablePath = Process.GetCurrentProcess().ProcessName + ".exe";
+                var executableName = Process.GetCurrentProcess().ProcessName + ".exe";
                 switch (args[0].ToLower())
                 {
                     case "/i":
@@ -25,7 +25,7 @@ namespace Allabex.RemoteMessaging.Tools.Crypto
                         {
                             // запускаем консоль для установки WCF-сервиса CryptoService
                             Console.WriteLine(string.Format("Installing \"{0}\"...", CryptoService.SERVICE_NAME));
-                            ManagedInstallerClass.InstallHelper(new[] { Path.Combine(AppDomain.CurrentDomain.BaseDirectory, executablePath) });
+                            ManagedInstallerClass.InstallHelper(new[] { Path.Combine(AppDomain.CurrentDomain.BaseDirectory, executableName) });
                             Console.WriteLine("Install completed.");
                         }
                         catch (Exception e)
@@ -47,7 +47,7 @@ namespace Allabex.RemoteMessaging.Tools.Crypto
                         {
                             // запускаем консоль для удаления WCF-сервиса CryptoService
                             Console.WriteLine(string.Format("Uninstalling \"{0}\"...", CryptoService.SERVICE_NAME));
-                            ManagedInstallerClass.InstallHelper(new[] { "/u", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, executablePath) });
+                            ManagedInstallerClass.InstallHelper(new[] { "/u", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, executableName) });
                             Console.WriteLine("Uninstall completed.");
                         }
                         catch (Exception e)
@@ -92,7 +92,7 @@ namespace Allabex.RemoteMessaging.Tools.Crypto
                         }
                         break;
                     default:
-                        Console.WriteLine(executablePath + " [/[i]nstall] [/[u]ninstall] [/[c]onsole] [/[s]ign certnumber filepath]");
+                        Console.WriteLine(executableName + " [/[i]nstall] [/[u]ninstall] [/[c]onsole] [/[s]ign certnumber filepath]");
                         Console.ReadLine();
                         break;
                 }
